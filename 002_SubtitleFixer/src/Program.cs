@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using System.Globalization;
@@ -647,6 +649,157 @@ namespace SubtitleFixer
                 BaseMerged = this.BaseMerged,
                 ThreeFourMerged = this.ThreeFourMerged
             };
+        }
+    }
+
+    // ---------------------------------
+    // SubtitleProcessor
+    // ---------------------------------
+    public static class SubtitleProcessor
+    {
+        private static readonly Encoding Win1251 = Encoding.GetEncoding(1251);
+        private static readonly Regex SrtTiming = new Regex(@"(\d+):(\d+):(\d+)[,.](\d+)\s*-->\s*(\d+):(\d+):(\d+)[,.](\d+)");
+        private static readonly Regex SubLine = new Regex(@"^\{(\d+)\}\{(\d+)\}(.*)$");
+
+        /// <summary>
+        /// Joins neighbouring events of an SRT or SUB file and writes them to name_joined.ext beside
+        /// it, in the encoding the file was read in. family, shortThr and pauseThr are milliseconds.
+        /// Returns the total joins, then the whole-line, two-line and 3/4 joins.
+        /// </summary>
+        public static Tuple<int, int, int, int> ProcessFile(string path, int family, int shortThr, int shortChars, string marker, string wholeLine, int pauseThr, string threeFourMarker, int threeFourChars, Action<string, string> log)
+        {
+            string ext = Path.GetExtension(path).ToLowerInvariant();
+            if (ext != ".srt" && ext != ".sub")
+            {
+                log("Неподдържан формат: " + Path.GetFileName(path), "err");
+                return Tuple.Create(0, 0, 0, 0);
+            }
+
+            // Bytes that decode as strict UTF-8 are UTF-8, anything else Windows-1251.
+            byte[] bytes = File.ReadAllBytes(path);
+            Encoding enc = new UTF8Encoding(false, true);
+            string content;
+            try { content = enc.GetString(bytes); }
+            catch (ArgumentException) { enc = Win1251; content = enc.GetString(bytes); }
+            content = content.Replace("\r\n", "\n").Replace("\r", "\n");
+
+            bool isSub = ext == ".sub";
+            string sep = isSub ? "|" : "\n";
+            double fps = 23.976;
+            var events = new List<SubtitleEvent>();
+            if (isSub)
+            {
+                // The {1}{1} line carries the frame rate, with a dot or a comma, instead of text.
+                Match fm = Regex.Match(content, @"^\{1\}\{1\}\s*(\d+(?:[.,]\d+)?)", RegexOptions.Multiline);
+                if (fm.Success) fps = double.Parse(fm.Groups[1].Value.Replace(',', '.'), CultureInfo.InvariantCulture);
+                foreach (string line in content.Split('\n'))
+                {
+                    Match m = SubLine.Match(line.Trim());
+                    if (!m.Success || (m.Groups[1].Value == "1" && m.Groups[2].Value == "1")) continue;
+                    events.Add(new SubtitleEvent { Start = FramesToMs(m.Groups[1].Value, fps), End = FramesToMs(m.Groups[2].Value, fps), Text = m.Groups[3].Value });
+                }
+            }
+            else
+            {
+                foreach (string block in Regex.Split(content, @"\n\s*\n"))
+                {
+                    // The timing line is found by its arrow, and every line after it is text.
+                    var lines = block.Split('\n').Where(l => l.Trim().Length > 0).ToList();
+                    int timeIdx = lines.FindIndex(l => l.Contains(" --> "));
+                    Match m = timeIdx < 0 ? Match.Empty : SrtTiming.Match(lines[timeIdx]);
+                    if (!m.Success) continue;
+                    events.Add(new SubtitleEvent { Start = SrtToMs(m, 1), End = SrtToMs(m, 5), Text = string.Join("\n", lines.Skip(timeIdx + 1)) });
+                }
+            }
+
+            // Base pass: two one-line neighbours become one line when short enough, else two lines
+            // within family. A joined event is not joined again in this pass.
+            int singles = 0, doubles = 0, threeFours = 0;
+            for (int i = 0; i + 1 < events.Count; i++)
+            {
+                SubtitleEvent a = events[i], b = events[i + 1];
+                if (LineCount(a, sep) != 1 || LineCount(b, sep) != 1 || a.BaseMerged || b.BaseMerged || b.Start - a.End > pauseThr) continue;
+                long span = b.End - a.Start;
+                bool whole = VisibleLength(a) + VisibleLength(b) <= shortChars && span <= shortThr;
+                if (!whole && span > family) continue;
+                Join(events, i, whole ? " " : sep).BaseMerged = true;
+                if (whole) singles++; else doubles++;
+            }
+
+            // 3/4 pass: neighbours whose lines add up to 3 or 4 become one event over them.
+            for (int i = 0; i + 1 < events.Count; i++)
+            {
+                SubtitleEvent a = events[i], b = events[i + 1];
+                int lines = LineCount(a, sep) + LineCount(b, sep);
+                if (lines < 3 || lines > 4 || a.ThreeFourMerged || b.ThreeFourMerged || b.Start - a.End > pauseThr
+                    || b.End - a.Start > family || VisibleLength(a) + VisibleLength(b) > threeFourChars) continue;
+                Join(events, i, sep).ThreeFourMerged = true;
+                threeFours++;
+            }
+
+            var sb = new StringBuilder();
+            if (isSub) sb.Append("{1}{1}" + fps.ToString("F3", CultureInfo.InvariantCulture) + "\r\n");
+            for (int i = 0; i < events.Count; i++)
+            {
+                SubtitleEvent ev = events[i];
+                string mark = "";
+                if (ev.ThreeFourMerged) mark = threeFourMarker;
+                else if (ev.BaseMerged) mark = LineCount(ev, sep) == 1 ? wholeLine : marker;
+                string text = string.IsNullOrEmpty(mark) ? ev.Text : ev.Text + " " + mark;
+                if (isSub)
+                    sb.Append("{" + (long)Math.Round(ev.Start * fps / 1000.0) + "}{" + (long)Math.Round(ev.End * fps / 1000.0) + "}" + text + "\r\n");
+                else
+                    sb.Append((i > 0 ? "\r\n" : "") + (i + 1) + "\r\n" + MsToSrt(ev.Start) + " --> " + MsToSrt(ev.End) + "\r\n" + text.Replace("\n", "\r\n") + "\r\n");
+            }
+
+            string outPath = Path.Combine(Path.GetDirectoryName(path), Path.GetFileNameWithoutExtension(path) + "_joined" + Path.GetExtension(path));
+            // Written back in the encoding it was read in; the UTF-8 one writes no BOM.
+            File.WriteAllText(outPath, sb.ToString(), enc);
+            log(Path.GetFileName(path) + " → " + Path.GetFileName(outPath) + ": Единични: " + singles + " | Двойни: " + doubles + " | 3/4 реда: " + threeFours, "ok");
+            return Tuple.Create(singles + doubles + threeFours, singles, doubles, threeFours);
+        }
+
+        /// <summary>
+        /// Puts the event at i together with the next one: the first's clone, ending where the
+        /// second ends, with the texts joined by sep.
+        /// </summary>
+        private static SubtitleEvent Join(List<SubtitleEvent> events, int i, string sep)
+        {
+            SubtitleEvent joined = events[i].Clone();
+            joined.End = events[i + 1].End;
+            joined.Text = events[i].Text + sep + events[i + 1].Text;
+            events[i] = joined;
+            events.RemoveAt(i + 1);
+            return joined;
+        }
+
+        private static int LineCount(SubtitleEvent ev, string sep)
+        {
+            return ev.Text.Split(new[] { sep }, StringSplitOptions.None).Length;
+        }
+
+        private static int VisibleLength(SubtitleEvent ev)
+        {
+            // {..} and <..> tags and the line separators are not visible.
+            return Regex.Replace(ev.Text, @"(\{[^}]+\}|<[^>]+>)", "").Replace("|", "").Replace("\n", "").Trim().Length;
+        }
+
+        private static long FramesToMs(string frames, double fps)
+        {
+            return (long)Math.Round(long.Parse(frames) * 1000.0 / fps);
+        }
+
+        private static long SrtToMs(Match m, int g)
+        {
+            // The fraction is read as milliseconds, so ",5" is 500 and ",1234" is 123.
+            string frac = (m.Groups[g + 3].Value + "00").Substring(0, 3);
+            return ((long.Parse(m.Groups[g].Value) * 60 + long.Parse(m.Groups[g + 1].Value)) * 60 + long.Parse(m.Groups[g + 2].Value)) * 1000 + long.Parse(frac);
+        }
+
+        private static string MsToSrt(long ms)
+        {
+            if (ms < 0) ms = 0;
+            return string.Format("{0:D2}:{1:D2}:{2:D2},{3:D3}", ms / 3600000, ms / 60000 % 60, ms / 1000 % 60, ms % 1000);
         }
     }
 
