@@ -409,8 +409,9 @@ namespace SubtitleFixer {
 
         [STAThread]
         static void Main(string[] args) {
-            // SetProcessDPIAware exists only from Windows Vista (major version 6) onward.
-            if (Environment.OSVersion.Version.Major >= 6) {
+            // SetProcessDPIAware exists only on Windows NT from Vista (major version 6) onward;
+            // elsewhere, as under Mono on Linux, the version is the kernel's and there is no user32.
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major >= 6) {
                 SetProcessDPIAware();
             }
             Application.EnableVisualStyles(); 
