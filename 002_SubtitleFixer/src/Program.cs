@@ -681,7 +681,8 @@ namespace SubtitleFixer
             string content;
             try { content = enc.GetString(bytes); }
             catch (ArgumentException) { enc = Win1251; content = enc.GetString(bytes); }
-            content = content.Replace("\r\n", "\n").Replace("\r", "\n");
+            // A byte order mark is dropped so that the first line parses like the others.
+            content = content.TrimStart('\uFEFF').Replace("\r\n", "\n").Replace("\r", "\n");
 
             bool isSub = ext == ".sub";
             string sep = isSub ? "|" : "\n";

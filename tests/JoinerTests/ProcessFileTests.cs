@@ -69,7 +69,8 @@ namespace JoinerTests
             string sub = "{1}{1}25\r\n{25}{50}Къде си?\r\n{55}{88}Тук съм.\r\n{250}{300}Това е доста по-дълъг ред от субтитри.\r\n" +
                          "{308}{363}И още един ред след него.\r\n{500}{525}- Да?|- Не.\r\n{530}{550}Добре.\r\n{750}{775}Сам.\r\n{825}{850}Пак сам.\r\n";
 
-            Assert.Equal(Tuple.Create(3, 1, 1, 1), Process("example.sub", sub, new UTF8Encoding(false)));
+            // Written with a byte order mark, which must not hide the {1}{1} line.
+            Assert.Equal(Tuple.Create(3, 1, 1, 1), Process("example.sub", sub, Encoding.UTF8));
             Assert.Equal("{1}{1}25.000\r\n{25}{88}Къде си? Тук съм. JJ\r\n" +
                          "{250}{363}Това е доста по-дълъг ред от субтитри.|И още един ред след него. J\r\n" +
                          "{500}{550}- Да?|- Не.|Добре. JJJ\r\n{750}{775}Сам.\r\n{825}{850}Пак сам.\r\n", Joined("example_joined.sub", Encoding.UTF8));
