@@ -285,7 +285,8 @@ namespace SubtitleFixer {
             int sumDashes = 0, sumExt = 0, count = 0;
             foreach (string file in files) {
                 FixerProcessResult res = SubtitleProcessor.HandleFile(file);
-                // A null result means the file was missing or unreadable, so it is not counted.
+                // A null result means the file was missing, unreadable or could not be written, so it
+                // is not counted.
                 if (res != null) {
                     sumDashes += res.DashesRemoved; 
                     sumExt += res.ExtendedCount; 
@@ -332,8 +333,10 @@ namespace SubtitleFixer {
             try {
                 string dir = Path.GetDirectoryName(posFile);
                 if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
-                // The size part is fixed text and is ignored on load.
-                File.WriteAllText(posFile, $"600x400+{Location.X}+{Location.Y}");
+                // The size part is fixed text and is ignored on load. While minimised, Location is
+                // not the window's place on screen, so the place it is restored to is saved.
+                Point pos = WindowState == FormWindowState.Minimized ? RestoreBounds.Location : Location;
+                File.WriteAllText(posFile, $"600x400+{pos.X}+{pos.Y}");
             } catch {}
             base.OnFormClosing(e);
         }
@@ -506,9 +509,10 @@ namespace SubtitleFixer {
                         string text = m.Groups[3].Value;
                         
                         // A {1}{1} line carries the frame rate instead of text, and a comma
-                        // decimal is accepted.
+                        // decimal is accepted. Text that is no number keeps the fps in use.
                         if (sf == 1 && ef == 1) { 
-                            double.TryParse(text.Trim().Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out fps); 
+                            double hFps;
+                            if (double.TryParse(text.Trim().Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out hFps)) fps = hFps; 
                         } else { 
                             var fixedResult = FixDialogueDashes(text, true); 
                             totalDashesRemoved += fixedResult.Item2; 
@@ -633,23 +637,28 @@ namespace SubtitleFixer {
             string fC = r.ToString().TrimEnd('\r', '\n') + (hasTrailingNewLine ? "\r\n" : ""); 
             
             // UTF-8 input produces two files, one UTF-8 without BOM and one Windows-1251; 1251
-            // input produces a single file. Existing files with these names are overwritten.
-            if (origEnc == "utf8") { 
-                File.WriteAllText(baseName + "_Fixed_UTF8" + ext, fC, new UTF8Encoding(false)); 
-                File.WriteAllText(baseName + "_Fixed_1251" + ext, fC, Win1251); 
-                return new FixerProcessResult { 
-                    SavedPath = baseName + "_Fixed_UTF8" + ext, 
-                    DashesRemoved = totalDashesRemoved, 
-                    ExtendedCount = extendedCount 
-                }; 
-            } else { 
-                File.WriteAllText(baseName + "_fixed" + ext, fC, Win1251); 
-                return new FixerProcessResult { 
-                    SavedPath = baseName + "_fixed" + ext, 
-                    DashesRemoved = totalDashesRemoved, 
-                    ExtendedCount = extendedCount 
-                }; 
+            // input produces a single file. Existing files with these names are overwritten. An
+            // output that cannot be written, such as a locked file or a read-only folder, yields
+            // null like an unreadable input, and the rest of the batch goes on.
+            try {
+                if (origEnc == "utf8") { 
+                    File.WriteAllText(baseName + "_Fixed_UTF8" + ext, fC, new UTF8Encoding(false)); 
+                    File.WriteAllText(baseName + "_Fixed_1251" + ext, fC, Win1251); 
+                    return new FixerProcessResult { 
+                        SavedPath = baseName + "_Fixed_UTF8" + ext, 
+                        DashesRemoved = totalDashesRemoved, 
+                        ExtendedCount = extendedCount 
+                    }; 
+                } else { 
+                    File.WriteAllText(baseName + "_fixed" + ext, fC, Win1251); 
+                    return new FixerProcessResult { 
+                        SavedPath = baseName + "_fixed" + ext, 
+                        DashesRemoved = totalDashesRemoved, 
+                        ExtendedCount = extendedCount 
+                    }; 
+                }
             }
+            catch { return null; }
         }
 
         private static int SrtTimeToMs(string s) { 
@@ -701,8 +710,9 @@ namespace SubtitleFixer {
                     "$1"
                 ).Trim();
 
-                // Adds at most one per entry.
-                if (origLine0 != lines[0]) { removedCount++; }
+                // Adds at most one per entry. The original is trimmed too, so that surrounding
+                // spaces alone are not counted as a dash.
+                if (origLine0.Trim() != lines[0]) { removedCount++; }
             }
             return new Tuple<string, int>(string.Join(separator, lines), removedCount);
         }

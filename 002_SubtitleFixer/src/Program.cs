@@ -754,8 +754,14 @@ namespace SubtitleFixer
             }
 
             string outPath = Path.Combine(Path.GetDirectoryName(path), Path.GetFileNameWithoutExtension(path) + "_joined" + Path.GetExtension(path));
-            // Written back in the encoding it was read in; the UTF-8 one writes no BOM.
-            File.WriteAllText(outPath, sb.ToString(), enc);
+            // Written back in the encoding it was read in; the UTF-8 one writes no BOM. An output
+            // that cannot be written is logged and counts nothing, and the batch goes on.
+            try { File.WriteAllText(outPath, sb.ToString(), enc); }
+            catch (Exception ex)
+            {
+                log(Path.GetFileName(path) + ": " + ex.Message, "err");
+                return Tuple.Create(0, 0, 0, 0);
+            }
             log(Path.GetFileName(path) + " → " + Path.GetFileName(outPath) + ": Единични: " + singles + " | Двойни: " + doubles + " | 3/4 реда: " + threeFours, "ok");
             return Tuple.Create(singles + doubles + threeFours, singles, doubles, threeFours);
         }

@@ -62,8 +62,11 @@ namespace FixerTests {
         }
 
         [Fact]
-        public void MissingPathGivesNull() {
+        public void MissingPathOrUnwritableOutputGivesNull() {
             Assert.Null(SubtitleProcessor.HandleFile(Path.Combine(dir, "none.srt")));
+            // A folder where the output file goes stops the write, as a locked file would.
+            Directory.CreateDirectory(Path.Combine(dir, "d_fixed.srt"));
+            Assert.Null(SubtitleProcessor.HandleFile(Write("d.srt", "1\r\n00:00:01,000 --> 00:00:02,000\r\nКратко.\r\n", Win1251)));
         }
 
         // Runs one SRT built from (start, end, text) entries and gives the ends written for them.

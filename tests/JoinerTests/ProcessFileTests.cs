@@ -93,6 +93,15 @@ namespace JoinerTests
             Assert.Equal(new[] { "notes.txt" }, Directory.GetFiles(dir).Select(Path.GetFileName).ToArray());
         }
 
+        [Fact]
+        public void UnwritableOutputLogsAnErrorAndCountsNothing()
+        {
+            // A folder where the output file goes stops the write, as a locked file would.
+            Directory.CreateDirectory(Path.Combine(dir, "example_joined.srt"));
+            Assert.Equal(Tuple.Create(0, 0, 0, 0), Process("example.srt", ExampleSrt, Encoding.UTF8));
+            Assert.StartsWith("err: example.srt: ", log.Single());
+        }
+
         private static string Srt(params string[] events)
         {
             // Each event is "start-end text" in ms, with "|" between its lines.
