@@ -277,10 +277,10 @@ namespace SubtitleFixer
         {
             var l = new Label { Text = label, AutoSize = true, Location = new Point(x, 15), Font = new Font("Arial", 11) };
             p.Controls.Add(l);
-            x += l.PreferredWidth + 2;
+            x += l.PreferredWidth + LabelToBoxGap;
             var t = new TextBox { Text = val, Width = w, Location = new Point(x, 12), Font = new Font("Arial", 11), MaxLength = max };
             p.Controls.Add(t);
-            x += w + 8;
+            x += w + BoxToNextGap;
             return t;
         }
 
