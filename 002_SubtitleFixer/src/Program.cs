@@ -47,7 +47,7 @@ namespace SubtitleFixer
                 TextAlign = ContentAlignment.MiddleCenter
             };
 
-            var lbMail = new TextBox {
+            var mailBox = new TextBox {
                 Text = "contact@toolmaker.example",
                 ReadOnly = true,
                 BorderStyle = BorderStyle.None,
@@ -61,20 +61,20 @@ namespace SubtitleFixer
             };
             // Clearing the active control keeps the read-only address from holding focus; the
             // context menu is the way to copy it.
-            lbMail.Enter += (s, e) => this.ActiveControl = null;
+            mailBox.Enter += (s, e) => this.ActiveControl = null;
 
             var cm = new ContextMenuStrip();
             var mi = new ToolStripMenuItem("Копирай имейл");
             mi.Click += (s, e) => {
                 // Clipboard.SetText throws on a null or empty string.
-                if (!string.IsNullOrEmpty(lbMail.Text)) Clipboard.SetText(lbMail.Text);
+                if (!string.IsNullOrEmpty(mailBox.Text)) Clipboard.SetText(mailBox.Text);
             };
             cm.Items.Add(mi);
-            lbMail.ContextMenuStrip = cm;
+            mailBox.ContextMenuStrip = cm;
 
             Controls.Add(lbLic);
             Controls.Add(lbCop);
-            Controls.Add(lbMail);
+            Controls.Add(mailBox);
 
             AddLnk("YouTube", "https://www.youtube.com/@ExampleChannel", 140);
             AddLnk("Почерпи шоколад", "https://www.paypal.com/paypalme/ExampleDonation", 175);
@@ -166,18 +166,18 @@ namespace SubtitleFixer
             wholeLineEntry = CreateEntry(p1, "Цял ред:", "JJ", ref x, 30, 3);
 
             var p2 = new Panel { Dock = DockStyle.Top, Height = 45, Padding = new Padding(15, 0, 15, 0) };
-            var btn1 = new Button {
+            var pickButton = new Button {
                 Text = "📁 Избери файлове", BackColor = Color.FromArgb(65, 165, 238), ForeColor = Color.White,
                 Font = new Font("Arial", 12, FontStyle.Bold), Width = 310, Dock = DockStyle.Left, FlatStyle = FlatStyle.Flat, Cursor = Cursors.Hand
             };
-            var btn2 = new Button {
+            var processButton = new Button {
                 Text = "🚀 Обработи", BackColor = Color.FromArgb(46, 204, 113), ForeColor = Color.White,
                 Font = new Font("Arial", 12, FontStyle.Bold), Width = 310, Dock = DockStyle.Right, FlatStyle = FlatStyle.Flat, Cursor = Cursors.Hand
             };
-            btn1.Click += (s, e) => PickFiles();
-            btn2.Click += (s, e) => ProcessManual();
-            p2.Controls.Add(btn1);
-            p2.Controls.Add(btn2);
+            pickButton.Click += (s, e) => PickFiles();
+            processButton.Click += (s, e) => ProcessManual();
+            p2.Controls.Add(pickButton);
+            p2.Controls.Add(processButton);
 
             var p3 = new Panel { Dock = DockStyle.Top, Height = 45 };
             var statusLab = new Label {
@@ -193,23 +193,23 @@ namespace SubtitleFixer
 
             var p4 = new Panel { Dock = DockStyle.Top, Height = 35 };
             int x4 = 15;
-            var l4 = new Label { Text = "Пауза (сек):", Font = new Font("Arial", 11), Location = new Point(x4, 5), AutoSize = true };
-            x4 += l4.PreferredWidth + LabelToBoxGap;
+            var gapLabel = new Label { Text = "Пауза (сек):", Font = new Font("Arial", 11), Location = new Point(x4, 5), AutoSize = true };
+            x4 += gapLabel.PreferredWidth + LabelToBoxGap;
             gapEntry = new TextBox { Text = "0.5", Font = new Font("Arial", 11), Width = 35, Location = new Point(x4, 2), MaxLength = 3 };
             x4 += gapEntry.Width + BoxToNextGap;
 
-            var l8 = new Label { Text = "3/4 реда:", Font = new Font("Arial", 11), Location = new Point(x4, 5), AutoSize = true };
-            x4 += l8.PreferredWidth + LabelToBoxGap;
+            var threeFourMarkerLabel = new Label { Text = "3/4 реда:", Font = new Font("Arial", 11), Location = new Point(x4, 5), AutoSize = true };
+            x4 += threeFourMarkerLabel.PreferredWidth + LabelToBoxGap;
             threeFourMarkerEntry = new TextBox { Text = "JJJ", Font = new Font("Arial", 11), Width = 40, Location = new Point(x4, 2), MaxLength = 3 };
             x4 += threeFourMarkerEntry.Width + BoxToNextGap;
 
-            var l9 = new Label { Text = "Знаци 3/4:", Font = new Font("Arial", 11), Location = new Point(x4, 5), AutoSize = true };
-            x4 += l9.PreferredWidth + LabelToBoxGap;
+            var threeFourCharsLabel = new Label { Text = "Знаци 3/4:", Font = new Font("Arial", 11), Location = new Point(x4, 5), AutoSize = true };
+            x4 += threeFourCharsLabel.PreferredWidth + LabelToBoxGap;
             threeFourCharsEntry = new TextBox { Text = "45", Font = new Font("Arial", 11), Width = 30, Location = new Point(x4, 2), MaxLength = 2 };
 
-            p4.Controls.Add(l4); p4.Controls.Add(gapEntry);
-            p4.Controls.Add(l8); p4.Controls.Add(threeFourMarkerEntry);
-            p4.Controls.Add(l9); p4.Controls.Add(threeFourCharsEntry);
+            p4.Controls.Add(gapLabel); p4.Controls.Add(gapEntry);
+            p4.Controls.Add(threeFourMarkerLabel); p4.Controls.Add(threeFourMarkerEntry);
+            p4.Controls.Add(threeFourCharsLabel); p4.Controls.Add(threeFourCharsEntry);
 
             AttachSecondsTextBox(limitEntry, limitEntry.Text);
             AttachSecondsTextBox(shortLimitEntry, shortLimitEntry.Text);
@@ -231,15 +231,15 @@ namespace SubtitleFixer
 
             // Only file drops get the copy effect; other data shows the no-drop cursor and raises
             // no DragDrop.
-            DragEventHandler dHand = (s, e) => { if (e.Data.GetDataPresent(DataFormats.FileDrop)) e.Effect = DragDropEffects.Copy; };
-            DragEventHandler drHand = (s, e) => {
+            DragEventHandler dragEnterHandler = (s, e) => { if (e.Data.GetDataPresent(DataFormats.FileDrop)) e.Effect = DragDropEffects.Copy; };
+            DragEventHandler dragDropHandler = (s, e) => {
                 string[] fs = (string[])e.Data.GetData(DataFormats.FileDrop);
                 if (fs != null && fs.Length > 0) AutoProcessList(fs.ToList());
             };
-            this.DragEnter += dHand; this.DragDrop += drHand;
+            this.DragEnter += dragEnterHandler; this.DragDrop += dragDropHandler;
             // The log box covers most of the window and receives drops itself, so it needs the
             // same handlers as the form.
-            logBox.DragEnter += dHand; logBox.DragDrop += drHand;
+            logBox.DragEnter += dragEnterHandler; logBox.DragDrop += dragDropHandler;
 
             FormClosing += (s, e) => SavePosition();
         }
