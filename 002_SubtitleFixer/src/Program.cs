@@ -340,8 +340,8 @@ namespace SubtitleFixer
 
                     if (hasSep)
                     {
-                        string intPart = sep >= 0 ? pending.Substring(0, sep) : pending;
-                        string afterSep = sep >= 0 && sep + 1 < pending.Length ? pending.Substring(sep + 1) : "";
+                        string intPart = pending.Substring(0, sep);
+                        string afterSep = sep + 1 < pending.Length ? pending.Substring(sep + 1) : "";
                         if (intPart.Length == 0)
                         {
                             tb.Text = e.KeyChar + ".";
@@ -520,7 +520,6 @@ namespace SubtitleFixer
                 // Out-of-range numbers are clamped. Unparsable ones, such as an empty box, fall
                 // back to the values the boxes start with.
                 int shortChars = ParseIntClamped(shortCharsEntry.Text, 35, 0, 99);
-                string threeFourMarker = threeFourMarkerEntry.Text;
                 int threeFourChars = ParseIntClamped(threeFourCharsEntry.Text, 45, 0, 99);
 
                 LogPrint("Старт на обработка (" + files.Count + (files.Count == 1 ? " файл" : " файла") + ")", "info");
@@ -530,7 +529,7 @@ namespace SubtitleFixer
                     // Paths that are not existing files, such as dropped folders, are skipped
                     // without a log line.
                     if (!File.Exists(f)) continue;
-                    var r = SubtitleProcessor.ProcessFile(f, family, shortThr, shortChars, markerEntry.Text, wholeLineEntry.Text, pauseThr, threeFourMarker, threeFourChars, LogPrint);
+                    var r = SubtitleProcessor.ProcessFile(f, family, shortThr, shortChars, markerEntry.Text, wholeLineEntry.Text, pauseThr, threeFourMarkerEntry.Text, threeFourChars, LogPrint);
                     tot += r.Item1;
                     singles += r.Item2;
                     doubles += r.Item3;
