@@ -180,13 +180,13 @@ namespace SubtitleFixer {
             MenuStrip ms = new MenuStrip { BackColor = bgColor };
             ms.Renderer = new DarkMenuRenderer(bgColor, selectionColor, textColor);
             
-            ToolStripMenuItem mi = new ToolStripMenuItem("Инфо") { ForeColor = textColor };
-            ToolStripMenuItem ain = new ToolStripMenuItem("Относно", null, (s, e) => { using (var AboutF = new AboutForm()) AboutF.ShowDialog(); });
+            ToolStripMenuItem infoMenu = new ToolStripMenuItem("Инфо") { ForeColor = textColor };
+            ToolStripMenuItem aboutItem = new ToolStripMenuItem("Относно", null, (s, e) => { using (var aboutForm = new AboutForm()) aboutForm.ShowDialog(); });
             
-            mi.DropDown.BackColor = bgColor; mi.DropDown.ForeColor = textColor;
-            ain.BackColor = bgColor; ain.ForeColor = textColor;
+            infoMenu.DropDown.BackColor = bgColor; infoMenu.DropDown.ForeColor = textColor;
+            aboutItem.BackColor = bgColor; aboutItem.ForeColor = textColor;
             
-            mi.DropDownItems.Add(ain); ms.Items.Add(mi); MainMenuStrip = ms; 
+            infoMenu.DropDownItems.Add(aboutItem); ms.Items.Add(infoMenu); MainMenuStrip = ms; 
             this.Controls.Add(ms);
         }
 
@@ -551,7 +551,7 @@ namespace SubtitleFixer {
                 // run in this order, so the gap always wins over the minimum. The end before any
                 // change is kept so that entries moved later by 500 ms or more can be counted.
                 int originalEfMs = list[i].EfMs;
-                int cLen = CleanTextForCounting(list[i].Text).Length;
+                int visibleLength = CleanTextForCounting(list[i].Text).Length;
                 // '|' separates lines in SUB and '\n' in SRT, so either one marks a multi-line
                 // entry.
                 bool isMulti = list[i].Text.Contains("|") || list[i].Text.Contains("\n");
@@ -559,40 +559,40 @@ namespace SubtitleFixer {
                 // Minimum durations by visible length. Multi-line: 15–29 gives 3100, 30–44 gives
                 // 3800, 45–64 gives 5100 and 65–99 gives 6100. Single-line texts only have the
                 // 3100 and 3800 tiers. Any length outside the listed ranges keeps 2100.
-                int dMs = 2100; 
+                int minDurationMs = 2100; 
                 if (isMulti) {
-                    if (cLen >= 45 && cLen <= 64) dMs = 5100;
-                    else if (cLen >= 65 && cLen <= 99) dMs = 6100;
-                    else if (cLen >= 15 && cLen <= 29) dMs = 3100;
-                    else if (cLen >= 30 && cLen <= 44) dMs = 3800;
+                    if (visibleLength >= 45 && visibleLength <= 64) minDurationMs = 5100;
+                    else if (visibleLength >= 65 && visibleLength <= 99) minDurationMs = 6100;
+                    else if (visibleLength >= 15 && visibleLength <= 29) minDurationMs = 3100;
+                    else if (visibleLength >= 30 && visibleLength <= 44) minDurationMs = 3800;
                 } else { 
-                    if (cLen >= 15 && cLen <= 29) dMs = 3100; 
-                    else if (cLen >= 30 && cLen <= 44) dMs = 3800; 
+                    if (visibleLength >= 15 && visibleLength <= 29) minDurationMs = 3100; 
+                    else if (visibleLength >= 30 && visibleLength <= 44) minDurationMs = 3800; 
                 }
                 
-                // This only lengthens an entry; one already longer than dMs keeps its end.
-                // Example: SfMs 1000 with dMs 3100 gives an end of at least 4100.
-                if (list[i].SfMs + dMs > list[i].EfMs) list[i].EfMs = list[i].SfMs + dMs;
+                // This only lengthens an entry; one already longer than minDurationMs keeps its
+                // end. Example: SfMs 1000 with minDurationMs 3100 gives an end of at least 4100.
+                if (list[i].SfMs + minDurationMs > list[i].EfMs) list[i].EfMs = list[i].SfMs + minDurationMs;
                 
                 // The last entry has no neighbour, so only the minimum duration applies to it.
                 if (i < list.Count - 1) {
                     // Keeps a 150 ms gap before the next entry, even when that cuts the entry
-                    // below dMs or below its parsed end. Example: start 1000, end 4100, next start
-                    // 3000 gives end 2850. Nothing is sorted, so entries are compared in file
-                    // order.
+                    // below minDurationMs or below its parsed end. Example: start 1000, end 4100,
+                    // next start 3000 gives end 2850. Nothing is sorted, so entries are compared
+                    // in file order.
                     int nStart = list[i + 1].SfMs - 150; 
                     if (list[i].EfMs > nStart) list[i].EfMs = nStart;
                     
                     // The merge step applies only to texts over 12 visible characters. When the
                     // gap left to the next start is 1–1000 ms and ending at nStart keeps the whole
                     // entry within 3500 ms, the end moves to nStart. Example: start 0, end 2100,
-                    // next start 2800 gives gM 700 and nStart 2650, which is within 3500, so the
-                    // end becomes 2650. If the cap above already fired, the end equals nStart and
-                    // nothing changes.
-                    if (cLen > 12) {
+                    // next start 2800 gives gapToNext 700 and nStart 2650, which is within 3500,
+                    // so the end becomes 2650. If the cap above already fired, the end equals
+                    // nStart and nothing changes.
+                    if (visibleLength > 12) {
                         int maxM = nStart; 
-                        int gM = list[i + 1].SfMs - list[i].EfMs; 
-                        if (gM > 0 && gM <= 1000) { 
+                        int gapToNext = list[i + 1].SfMs - list[i].EfMs; 
+                        if (gapToNext > 0 && gapToNext <= 1000) { 
                             if ((maxM - list[i].SfMs) <= 3500) {
                                 list[i].EfMs = maxM;
                             }
@@ -609,12 +609,12 @@ namespace SubtitleFixer {
                 // The header is always written with the fps in use, using three decimals and a
                 // dot, even when the input had no header. Example: {1}{1}23.976.
                 r.AppendLine("{1}{1}" + fps.ToString("F3", System.Globalization.CultureInfo.InvariantCulture)); 
-                foreach (var i in list) {
+                foreach (var item in list) {
                     // Only the end frame is recomputed from ms. Example at 23.976: 4100 ms gives
                     // 98.3, which rounds to frame 98.
-                    int eF = (int)Math.Round(i.EfMs * fps / 1000.0); 
+                    int endFrame = (int)Math.Round(item.EfMs * fps / 1000.0); 
                     // Doubled braces produce literal { and } around the frame numbers.
-                    r.AppendLine(string.Format("{{{0}}}{{{1}}}{2}", i.OrigSf, eF, i.Text));
+                    r.AppendLine(string.Format("{{{0}}}{{{1}}}{2}", item.OrigSf, endFrame, item.Text));
                 }
             } else {
                 // SRT output always uses CRLF and numbers entries from 1, ignoring the input's
@@ -634,7 +634,7 @@ namespace SubtitleFixer {
             
             // All trailing newlines are cut and at most one CRLF is put back, following
             // hasTrailingNewLine.
-            string fC = r.ToString().TrimEnd('\r', '\n') + (hasTrailingNewLine ? "\r\n" : ""); 
+            string output = r.ToString().TrimEnd('\r', '\n') + (hasTrailingNewLine ? "\r\n" : ""); 
             
             // UTF-8 input produces two files, one UTF-8 without BOM and one Windows-1251; 1251
             // input produces a single file. Existing files with these names are overwritten. An
@@ -642,15 +642,15 @@ namespace SubtitleFixer {
             // null like an unreadable input, and the rest of the batch goes on.
             try {
                 if (origEnc == "utf8") { 
-                    File.WriteAllText(baseName + "_Fixed_UTF8" + ext, fC, new UTF8Encoding(false)); 
-                    File.WriteAllText(baseName + "_Fixed_1251" + ext, fC, Win1251); 
+                    File.WriteAllText(baseName + "_Fixed_UTF8" + ext, output, new UTF8Encoding(false)); 
+                    File.WriteAllText(baseName + "_Fixed_1251" + ext, output, Win1251); 
                     return new FixerProcessResult { 
                         SavedPath = baseName + "_Fixed_UTF8" + ext, 
                         DashesRemoved = totalDashesRemoved, 
                         ExtendedCount = extendedCount 
                     }; 
                 } else { 
-                    File.WriteAllText(baseName + "_fixed" + ext, fC, Win1251); 
+                    File.WriteAllText(baseName + "_fixed" + ext, output, Win1251); 
                     return new FixerProcessResult { 
                         SavedPath = baseName + "_fixed" + ext, 
                         DashesRemoved = totalDashesRemoved, 
