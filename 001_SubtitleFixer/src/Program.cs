@@ -114,9 +114,9 @@ namespace SubtitleFixer {
             // A top-level item stays highlighted while its drop-down is open and pressed, not only
             // while hovered.
             bool drawSelection = e.Item.Selected ||
-                                 ((e.Item as ToolStripMenuItem) != null &&
-                                  ((ToolStripMenuItem)e.Item).DropDown.Visible &&
-                                  ((ToolStripMenuItem)e.Item).Pressed);
+                                 (e.Item is ToolStripMenuItem menuItem &&
+                                  menuItem.DropDown.Visible &&
+                                  menuItem.Pressed);
 
             using (var b = new SolidBrush(drawSelection ? selectionColor : backColor)) {
                 e.Graphics.FillRectangle(b, rect);
@@ -154,7 +154,7 @@ namespace SubtitleFixer {
 
     public class MainForm : Form {
         private Label statusLabel;
-        private string posFile = System.IO.Path.Combine(
+        private string posFile = Path.Combine(
     Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), 
     "IxnoVia_Fixer", 
     "window_pos.ini"
@@ -343,12 +343,12 @@ namespace SubtitleFixer {
     }
 
     public class StatsForm : Form {
-        public StatsForm(string message, System.Drawing.Icon appIcon) {
+        public StatsForm(string message, Icon appIcon) {
             this.Text = "Статистика"; 
-            this.Size = new System.Drawing.Size(280, 170);
-            this.BackColor = System.Drawing.Color.White;
-            this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
-            this.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
+            this.Size = new Size(280, 170);
+            this.BackColor = Color.White;
+            this.FormBorderStyle = FormBorderStyle.FixedDialog;
+            this.StartPosition = FormStartPosition.CenterParent;
             this.MaximizeBox = false;
             this.MinimizeBox = false;
             this.ShowInTaskbar = false;
@@ -358,42 +358,42 @@ namespace SubtitleFixer {
             }
 
             PictureBox pbIcon = new PictureBox { 
-                Location = new System.Drawing.Point(15, 10), 
-                Size = new System.Drawing.Size(36, 36) 
+                Location = new Point(15, 10), 
+                Size = new Size(36, 36) 
             };
             
-            System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(36, 36);
-            using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(bmp)) {
+            Bitmap bmp = new Bitmap(36, 36);
+            using (Graphics g = Graphics.FromImage(bmp)) {
                 g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-                using (System.Drawing.Brush b = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(65, 165, 238))) {
+                using (Brush b = new SolidBrush(Color.FromArgb(65, 165, 238))) {
                     g.FillEllipse(b, 2, 2, 32, 32);
                 }
-                using (System.Drawing.Font f = new System.Drawing.Font("Arial", 18, System.Drawing.FontStyle.Bold)) {
-                    g.DrawString("!", f, System.Drawing.Brushes.White, new System.Drawing.PointF(10f, 3f));
+                using (Font f = new Font("Arial", 18, FontStyle.Bold)) {
+                    g.DrawString("!", f, Brushes.White, new PointF(10f, 3f));
                 }
             }
             pbIcon.Image = bmp;
             
             Label lblText = new Label { 
                 Text = message, 
-                Location = new System.Drawing.Point(65, 3), 
-                Size = new System.Drawing.Size(190, 75), 
-                Font = new System.Drawing.Font("Segoe UI", 9f), 
-                TextAlign = System.Drawing.ContentAlignment.MiddleLeft, 
-                ForeColor = System.Drawing.Color.Black 
+                Location = new Point(65, 3), 
+                Size = new Size(190, 75), 
+                Font = new Font("Segoe UI", 9f), 
+                TextAlign = ContentAlignment.MiddleLeft, 
+                ForeColor = Color.Black 
             };
             
             Panel pnlButtons = new Panel { 
-                BackColor = System.Drawing.Color.FromArgb(240, 240, 240), 
-                Dock = System.Windows.Forms.DockStyle.Bottom, 
+                BackColor = Color.FromArgb(240, 240, 240), 
+                Dock = DockStyle.Bottom, 
                 Height = 42 
             };
             
             Button btnOk = new Button { 
                 Text = "OK", 
-                DialogResult = System.Windows.Forms.DialogResult.OK, 
-                Size = new System.Drawing.Size(75, 24), 
-                Location = new System.Drawing.Point(180, 9), 
+                DialogResult = DialogResult.OK, 
+                Size = new Size(75, 24), 
+                Location = new Point(180, 9), 
                 UseVisualStyleBackColor = true 
             };
             
@@ -590,11 +590,10 @@ namespace SubtitleFixer {
                     // so the end becomes 2650. If the cap above already fired, the end equals
                     // nStart and nothing changes.
                     if (visibleLength > 12) {
-                        int maxM = nStart; 
                         int gapToNext = list[i + 1].SfMs - list[i].EfMs; 
                         if (gapToNext > 0 && gapToNext <= 1000) { 
-                            if ((maxM - list[i].SfMs) <= 3500) {
-                                list[i].EfMs = maxM;
+                            if ((nStart - list[i].SfMs) <= 3500) {
+                                list[i].EfMs = nStart;
                             }
                         }
                     }
@@ -625,8 +624,7 @@ namespace SubtitleFixer {
                     r.Append(nL); 
                     r.Append(FormatMsToSrt(list[idx].SfMs) + " --> " + FormatMsToSrt(list[idx].EfMs)); 
                     r.Append(nL); 
-                    string pT = (list[idx].Text ?? "").Replace("\r\n", "\n").Replace("\r", "\n").Replace("\n", nL); 
-                    r.Append(pT); 
+                    r.Append((list[idx].Text ?? "").Replace("\r\n", "\n").Replace("\r", "\n").Replace("\n", nL)); 
                     r.Append(nL); 
                     r.Append(nL); 
                 }
