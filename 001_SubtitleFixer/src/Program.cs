@@ -443,8 +443,6 @@ namespace SubtitleFixer {
         public int ExtendedCount { get; set; }
     }
 
-    // --- Subtitle Processor Logic ---
-    
     public class FixerSubtitleItem {
         public int SfMs { get; set; }
         public int EfMs { get; set; }
@@ -497,7 +495,6 @@ namespace SubtitleFixer {
             int totalDashesRemoved = 0; 
             int extendedCount = 0;
 
-            // 1. Parse entries & Remove Dashes
             if (ext == ".sub") {
                 string[] sLns = cleanContent.Split(new string[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
                 foreach (string s in sLns) {
@@ -544,7 +541,6 @@ namespace SubtitleFixer {
                 }
             }
 
-            // 2. Recalculate Timings and Smart Merge (3500ms window, 150ms gap strictly)
             for (int i = 0; i < list.Count; i++) {
                 // Each entry gets a minimum duration from its visible length, is then held 150 ms
                 // clear of the next start, and may then be stretched up to that point. The steps
@@ -602,7 +598,6 @@ namespace SubtitleFixer {
                 if (list[i].EfMs - originalEfMs >= 500) extendedCount++;
             }
 
-            // 3. Rebuild output format
             var r = new StringBuilder(); 
             if (ext == ".sub") {
                 // The header is always written with the fps in use, using three decimals and a
